@@ -21,6 +21,7 @@ namespace USBHIDControl
         public ushort UsagePage;
         public ushort InputReportByteLength;
         public ushort OutputReportByteLength;
+        public ushort FeatureReportByteLength;
         /// <summary>
         /// The 17 reserved values must be marshalled inline so the fields after them land at the
         /// native offsets.
