@@ -31,7 +31,7 @@ namespace usb_hid_dev
         private static bool Start_To_Read = false;
         private static bool m_Is_t2_run = false;
 
-        private static float m_Do_Percent = 0;
+        private static volatile float m_Do_Percent = 0;
         public float Get_D0_Percent()
         {
             return m_Do_Percent;
@@ -201,10 +201,11 @@ namespace usb_hid_dev
                 Address = Address_in;
                 size = size_in;
                 m_Is_t2_run = true;
-                // The Thread object is static and created once. Start is called only while it is
-                // not running, and Start_To_Read then triggers one pass of its loop.
+                // A Thread object cannot start twice, so a new one is made when the last read's
+                // thread has ended. Start_To_Read then triggers one pass of its loop.
                 if (!m_t2_Read.IsAlive)
                 {
+                    m_t2_Read = new Thread(Thread_ReadSpiFlash);
                     m_t2_Read.Start();
                 }
                 Start_To_Read = true;

@@ -1,4 +1,7 @@
+using System;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using usb_hid_dev;
 using Xunit;
 
@@ -30,5 +33,56 @@ public class V313_FlashTests
         {
             unsetenv("V313_UNPLUGGED");
         }
+    }
+
+    [Fact]
+    public void WriteThenRead_OnTheCallingThread()
+    {
+        V313_Flash flash = new V313_Flash();
+        flash.Init();
+        // 600 bytes go as blocks of 264, 264 and 72; 57 bytes make a 63-byte frame, which ends
+        // with an empty chunk.
+        byte[] data = RandomBytes(600);
+        byte[] short_data = RandomBytes(57);
+        Write(flash, 0x1000, data);
+        Write(flash, 0x2000, short_data);
+
+        Assert.Equal(data, Read(flash, 0x1000, 600));
+        Assert.Equal(short_data, Read(flash, 0x2000, 57));
+    }
+
+    [Fact]
+    public void WriteThenReadTwice_OnTheReadThread()
+    {
+        V313_Flash flash = new V313_Flash();
+        flash.Init();
+        byte[] data = RandomBytes(100 * 1024 + 100);
+        Write(flash, 0x10000, data);
+
+        Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
+        Thread.Sleep(200); // a later read, once the first read's thread has ended
+        Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
+    }
+
+    private static byte[] RandomBytes(int n)
+    {
+        byte[] data = new byte[n];
+        Random.Shared.NextBytes(data);
+        return data;
+    }
+
+    private static void Write(V313_Flash flash, uint address, byte[] data)
+    {
+        flash.StartWriteSpiFlash(address, data);
+        Assert.True(SpinWait.SpinUntil(() => flash.Get_D0_Percent() >= 100, 30000));
+    }
+
+    // Get_SpiFlashData_by_Read busy-waits for the read thread, so it runs on a task with a timeout.
+    private static byte[] Read(V313_Flash flash, uint address, uint size)
+    {
+        flash.ReadSpiFlash(address, size);
+        Task<byte[]> read = Task.Run(flash.Get_SpiFlashData_by_Read);
+        Assert.True(read.Wait(30000), "the read never reached 100 percent");
+        return read.Result;
     }
 }
