@@ -183,7 +183,7 @@ static void command(const uint8_t *f, size_t len)
 /* A chunk shorter than 63 bytes, 0 included, ends the frame. */
 EXPORT int WriteFile(handle *h, const uint8_t *buf, uint32_t n, uint32_t *written, void *overlapped)
 {
-    if (n != REPORT_LEN || buf[1] > 63) return 0;
+    if (n != REPORT_LEN || buf[1] > 63 || !present(h->device)) return 0; /* unplugged: writes fail */
     pthread_mutex_lock(&lock);
     if (h->device == BOARD) {
         if (frame_len + buf[1] <= sizeof frame) memcpy(frame + frame_len, buf + 2, buf[1]);

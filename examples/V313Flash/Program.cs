@@ -46,11 +46,13 @@ namespace V313Flash
 
             flash.ReadSpiFlash(address, (UInt32)data.Length);
             byte[] read = flash.Get_SpiFlashData_by_Read();
+            if (read == null)
+            {
+                Console.WriteLine("The board did not answer the read.");
+                Environment.Exit(1);
+            }
             Console.WriteLine("Read {0} bytes; they {1} the file.", read.Length, read.SequenceEqual(data) ? "match" : "do not match");
             Console.WriteLine("First bytes: " + BitConverter.ToString(read.Take(16).ToArray()).Replace('-', ' '));
-
-            // V313_Flash's write thread polls for the next request for as long as the process lives.
-            Environment.Exit(0);
         }
     }
 }

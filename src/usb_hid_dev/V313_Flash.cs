@@ -24,12 +24,12 @@ namespace usb_hid_dev
         private static byte[] m_strSpiFlashData_Write;
 
         private static Thread m_t1_Write = new Thread(Thread_WriteSpiFlash);
-        private static bool Start_To_Write = false;
-        private static bool m_Is_t1_run = false;
+        private static volatile bool Start_To_Write = false;
+        private static volatile bool m_Is_t1_run = false;
 
         private static Thread m_t2_Read = new Thread(Thread_ReadSpiFlash);
-        private static bool Start_To_Read = false;
-        private static bool m_Is_t2_run = false;
+        private static volatile bool Start_To_Read = false;
+        private static volatile bool m_Is_t2_run = false;
 
         private static volatile float m_Do_Percent = 0;
         public float Get_D0_Percent()
@@ -177,6 +177,7 @@ namespace usb_hid_dev
                     int k = ((int)size - i) > 264 ? 264 : ((int)size - i);
 
                     byte[] buf = ReadSpiFlash_base(Address, (UInt32)k);
+                    if (buf == null) { m_ReadData_to_Ret = null; break; }
                     Address += 264;
 
                     for (int j = 0; j < k; j++)
@@ -200,6 +201,9 @@ namespace usb_hid_dev
                 m_Do_Percent = 0;
                 Address = Address_in;
                 size = size_in;
+                // Once the last read was collected its thread is ending, and it is waited for, so
+                // that it cannot miss this request.
+                if (!m_Is_t2_run && m_t2_Read.IsAlive) m_t2_Read.Join();
                 m_Is_t2_run = true;
                 // A Thread object cannot start twice, so a new one is made when the last read's
                 // thread has ended. Start_To_Read then triggers one pass of its loop.
@@ -215,7 +219,7 @@ namespace usb_hid_dev
 
         /// <summary>
         /// Busy-waits until the read reports 100 percent. It then clears the run flag so the read
-        /// thread's loop exits.
+        /// thread's loop exits. The data is null when a reply was missing or failed its checksum.
         /// </summary>
         public byte[] Get_SpiFlashData_by_Read()
         {
@@ -258,6 +262,7 @@ namespace usb_hid_dev
                             int k = ((int)size - i) > 264 ? 264 : ((int)size - i);
                           
                             byte[] buf = ReadSpiFlash_base(Address, (UInt32)k);
+                            if (buf == null) { m_ReadData_to_Ret = null; break; }
                             Address += 264;
 
                             for (int j = 0; j < k; j++)
@@ -303,8 +308,8 @@ namespace usb_hid_dev
 
             SendBytes(buf, false);
 
-            // If a reply is missing or fails its checksum, the loop stops and the unread tail of
-            // this buffer stays zero.
+            // If a reply is missing or fails its checksum, null is returned, and the read ends with
+            // no data.
             byte[] m_ReadData_to_Ret = new byte[size];
 
             int k = 0;
@@ -315,7 +320,7 @@ namespace usb_hid_dev
 
                 if ((buf_return == null) || (buf_return.Length == 0) || ((buf_return = ChecksumThenRemoveIt(buf_return)) == null))
                 {
-                    break;
+                    return null;
                 }
 
                 for (int i = 0; i < buf_return.Length; i++) m_ReadData_to_Ret[k++] = buf_return[i];
@@ -344,9 +349,13 @@ namespace usb_hid_dev
             Console.Write("thread sta = {0}\r\n", m_t1_Write.ThreadState);
 
             {
+                // As with reads, the thread of the last write is waited for while it ends, and a
+                // new one is made.
+                if (!m_Is_t1_run && m_t1_Write.IsAlive) m_t1_Write.Join();
                 m_Is_t1_run = true;
                 if (!m_t1_Write.IsAlive)
                 {
+                    m_t1_Write = new Thread(Thread_WriteSpiFlash);
                     m_t1_Write.Start();
                 }
                 Start_To_Write = true;
@@ -398,6 +407,9 @@ namespace usb_hid_dev
 
                                 Console.WriteLine("Use {0}ms\r\n", Environment.TickCount - start_tick_1);
 
+                                // The thread ends after this write. The flag is cleared before
+                                // the percent reaches 100, so the next write waits for it to end.
+                                m_Is_t1_run = false;
                                 m_Do_Percent = 100;
 
                                 Console.Write("----------write end -----------\r\n");

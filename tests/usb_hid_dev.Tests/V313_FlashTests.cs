@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,6 +47,9 @@ public class V313_FlashTests
         byte[] short_data = RandomBytes(57);
         Write(flash, 0x1000, data);
         Write(flash, 0x2000, short_data);
+        // The write thread ends once it is done, so it keeps no process alive.
+        Thread write_thread = (Thread)typeof(V313_Flash).GetField("m_t1_Write", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Assert.True(write_thread.Join(5000));
 
         Assert.Equal(data, Read(flash, 0x1000, 600));
         Assert.Equal(short_data, Read(flash, 0x2000, 57));
@@ -62,6 +66,23 @@ public class V313_FlashTests
         Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
         Thread.Sleep(200); // a later read, once the first read's thread has ended
         Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
+    }
+
+    [Fact]
+    public void Read_WhenTheBoardIsUnplugged_ReturnsNull()
+    {
+        V313_Flash flash = new V313_Flash();
+        flash.Init();
+        setenv("V313_UNPLUGGED", "1", 1);
+        try
+        {
+            Assert.Null(Read(flash, 0, 600));
+            Assert.Null(Read(flash, 0, 100 * 1024));
+        }
+        finally
+        {
+            unsetenv("V313_UNPLUGGED");
+        }
     }
 
     private static byte[] RandomBytes(int n)
