@@ -64,7 +64,6 @@ public class V313_FlashTests
         Write(flash, 0x10000, data);
 
         Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
-        Thread.Sleep(200); // a later read, once the first read's thread has ended
         Assert.Equal(data, Read(flash, 0x10000, (uint)data.Length));
     }
 
