@@ -310,7 +310,7 @@ namespace usb_hid_dev
 
             // If a reply is missing or fails its checksum, null is returned, and the read ends with
             // no data.
-            byte[] m_ReadData_to_Ret = new byte[size];
+            byte[] buf_out = new byte[size];
 
             int k = 0;
 
@@ -323,7 +323,7 @@ namespace usb_hid_dev
                     return null;
                 }
 
-                for (int i = 0; i < buf_return.Length; i++) m_ReadData_to_Ret[k++] = buf_return[i];
+                for (int i = 0; i < buf_return.Length; i++) buf_out[k++] = buf_return[i];
 
                 if (k >= size)
                 {
@@ -332,7 +332,7 @@ namespace usb_hid_dev
             }
 
 
-            return m_ReadData_to_Ret;
+            return buf_out;
         }
 
         /// <summary>
@@ -478,7 +478,7 @@ namespace usb_hid_dev
         /// </summary>
         private static byte[] ReceiveBytes(int size, bool IsDisplayUsbData)
         {
-            byte[] m_ReadData_to_Ret = new byte[size];
+            byte[] buf_rcv = new byte[size];
 
             int i = 0;
             long start_tick = Environment.TickCount;
@@ -488,11 +488,11 @@ namespace usb_hid_dev
 
                 for (int j = 0; ((buf_return != null) && (j < buf_return.Length)); j++)
                 {
-                    if (i < size) m_ReadData_to_Ret[i++] = buf_return[j];
+                    if (i < size) buf_rcv[i++] = buf_return[j];
 
                 } //读取一帧数据
 
-                if (i >= size) return m_ReadData_to_Ret;
+                if (i >= size) return buf_rcv;
             }
 
             if (IsDisplayUsbData) Console.WriteLine("Error: ReceiveBytes is null!!! {0} {1}", i, size);
