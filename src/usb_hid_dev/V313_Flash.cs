@@ -132,7 +132,7 @@ namespace usb_hid_dev
                 {
                     if ((buf_rcv0 = ChecksumThenRemoveIt(buf_rcv0)) != null)
                     {
-                        strDeviceVersion =( Encoding.Default.GetString(buf_rcv0));
+                        strDeviceVersion = Encoding.Default.GetString(buf_rcv0);
                         Console.WriteLine("IN: " + strDeviceVersion);
                     }
                 }
@@ -393,7 +393,7 @@ namespace usb_hid_dev
                                         m_Do_Percent = i * 100f / m_strSpiFlashData_Write.Length;
                                     }
 
-                                    int k = ((int)m_strSpiFlashData_Write.Length - i) > 264 ? 264 : ((int)m_strSpiFlashData_Write.Length - i);
+                                    int k = (m_strSpiFlashData_Write.Length - i) > 264 ? 264 : (m_strSpiFlashData_Write.Length - i);
 
 
                                     byte[] buf = new byte[k];
@@ -448,7 +448,7 @@ namespace usb_hid_dev
 
             // Waits up to 1000 ms for the device's reply before the next block is sent. The
             // reply's contents are not inspected.
-            byte[] buf_rcv = usb_dev.GetRcvBuf(1000);
+            usb_dev.GetRcvBuf(1000);
         }
 
 
