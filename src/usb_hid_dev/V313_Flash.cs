@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
-using System.Security.AccessControl;
 using System.Text;
 using System.Threading;
 
@@ -528,7 +526,7 @@ namespace usb_hid_dev
 
             for (int i = 0; i < str_in.Length; i++)
             {
-                byte ch = (byte)str_in.Skip(i).First();
+                byte ch = (byte)str_in[i];
                 buf_out[i * 3 + 0] = hex_to_asc((byte)(ch >> 4));
                 buf_out[i * 3 + 1] = hex_to_asc((byte)(ch & 0xf));
                 buf_out[i * 3 + 2] = (byte)' ';
@@ -543,7 +541,7 @@ namespace usb_hid_dev
 
             for (int i = 0; i < buf_in.Length; i++)
             {
-                byte ch = buf_in.Skip(i).First();
+                byte ch = buf_in[i];
                 buf_out[i * 3 + 0] = hex_to_asc((byte)(ch >> 4));
                 buf_out[i * 3 + 1] = hex_to_asc((byte)(ch & 0xf));
                 buf_out[i * 3 + 2] = (byte)' ';
